@@ -7,7 +7,7 @@ using Serilog;
 
 namespace ixvaZo.LinkSync.Views;
 
-public class IpInputDialog : Window
+public partial class IpInputDialog : Window
 {
     public IpInputDialog()
     {

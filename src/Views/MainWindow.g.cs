@@ -20,7 +20,6 @@ using Avalonia.Styling;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Layout;
-using Avalonia.Media.Effects;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.Transformation;
 using Avalonia.Animation;
@@ -28,7 +27,6 @@ using Avalonia.Animation.Easings;
 using Avalonia.Styling;
 using Avalonia.Controls.Metadata;
 using Avalonia.Controls.Documents;
-using Avalonia.Controls.Editing;
 using Avalonia.Controls.Templates;
 using Avalonia.Media.TextFormatting;
 

@@ -12,9 +12,5 @@ public partial class WelcomeView : UserControl
     {
         Log.Information("进入【欢迎使用】页面");
         this.InitializeComponent();
-
-#if DEBUG
-        this.EnableHotReload();
-#endif
     }
 }

@@ -1,0 +1,6 @@
+namespace ixvaZo.LinkSync.Models;
+
+public class FileExistsResponse
+{
+    public bool Exists { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace ixvaZo.LinkSync.Models;
+
+public class ServerQueryRequest
+{
+    public ServerQueryType QueryType { get; set; }
+}

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace ixvaZo.LinkSync.ViewModels;
+
+public abstract class ViewModelBase : ObservableObject
+{
+}
