@@ -672,7 +672,7 @@ namespace ixvaZo.LinkSync.Services
 
         #region 补充连接方法（原有代码缺失，保留原有逻辑并优化）
         /// <summary>连接到服务端</summary>
-        public async Task ConnectAsync(string ipAddress, int port, CancellationToken cancellationToken)
+        public async Task ConnectAsync(string ipAddress, int port, CancellationToken cancellationToken = default)
         {
             Log.Information($"TcpClientService.ConnectAsync 连接TcpClient事件ConnectAsync，ipAddress={ipAddress}，port={port}");
 
