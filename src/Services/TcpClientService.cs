@@ -389,7 +389,10 @@ namespace ixvaZo.LinkSync.Services
                 return; // 按照覆盖策略跳过文件
             }
 
-            // 2. 分块传输文件（支持暂停/取消）
+            // 2. 先发送文件元信息（相对用户家目录的路径、文件大小），服务端据此接收内容
+            await SendFileMetadataAsync(Path.GetRelativePath(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), filePath), fileStream.Length, cancellationToken);
+
+            // 3. 分块传输文件（支持暂停/取消）
             while (fileStream.Position < fileStream.Length)
             {
                 // 暂停/取消检查

@@ -30,6 +30,7 @@ public partial class MainWindowViewModel : ViewModelBase {
     public MainWindowViewModel(TcpServerService tcpServerService, TcpClientService tcpClientService) {
         _tcpServerService = tcpServerService;
         _tcpClientService = tcpClientService;
+        _tcpServerService.StatusChanged += OnStatusChanged;
         SwitchMenu("welcome");
     }
 
