@@ -202,6 +202,16 @@ public class SyncService
             var copiedBytes = await CopySingleFileAsync(file.SourcePath, file.DestPath, ct);
             processedFiles++;
             processedBytes += copiedBytes;
+
+            progress?.Report(new SyncProgress
+            {
+                CurrentFile = file.SourcePath,
+                CurrentOperation = $"已迁移：{file.SourcePath}",
+                ScannedFileCount = (int)totalFilesEstimated,
+                ScannedTotalSize = totalBytesEstimated,
+                SentFileCount = (int)processedFiles,
+                SentTotalSize = processedBytes
+            });
         }
     }
 
@@ -229,6 +239,8 @@ public class SyncService
             // 81920 is the chunk size for each read/write; the 1 MB value above only sizes the
             // FileStream buffers.
             await srcStream.CopyToAsync(destStream, 81920, ct); // 使用缓冲复制
+            // 先关闭目标文件：关闭时写出的缓冲会改动修改时间，所以时间要在关闭之后设置
+            await destStream.DisposeAsync();
 
             // 设置创建时间（用户要求）
             File.SetCreationTimeUtc(dest, srcInfo.CreationTimeUtc);
