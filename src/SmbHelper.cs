@@ -185,7 +185,8 @@ public static class SmbHelper
                 }
             }
 
-            // 保留文件创建/修改时间
+            // 保留文件创建/修改时间（先关闭目标文件，关闭时写出的缓冲不会再改动修改时间）
+            await destinationStream.DisposeAsync();
             File.SetCreationTime(uncPath, fileInfo.CreationTime);
             // These setters use local time, unlike SyncService, which uses the UTC setters.
             File.SetLastWriteTime(uncPath, fileInfo.LastWriteTime);
