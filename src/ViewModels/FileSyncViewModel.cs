@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Serilog;
@@ -39,6 +40,7 @@ public partial class FileSyncViewModel : ViewModelBase
         Status = new SyncProgress { CurrentOperation = "正在扫描需要迁移的文件..." };
         IsMigrationActive = true;
         IsFileInfoVisible = true;
+        string result;
         try
         {
             string targetIp = _mainViewModel._tcpClientService.ConnectionInfo.TargetIp;
@@ -57,23 +59,24 @@ public partial class FileSyncViewModel : ViewModelBase
             }
 
             Log.Information("开始迁移，共 {Count} 个同步项", syncItems.Count);
-            // Progress 在界面线程上回调，统计数字直接换成最新的一份
+            // 每次进度都是一份新的统计，直接换上
             await new SyncService().SyncAsync(syncItems, new Progress<SyncProgress>(p => Status = p), _cancellationTokenSource.Token);
-            Status.CurrentOperation = _cancellationTokenSource.IsCancellationRequested ? "迁移已取消" : "迁移完成";
+            result = _cancellationTokenSource.IsCancellationRequested ? "迁移已取消" : "迁移完成";
         }
         catch (OperationCanceledException)
         {
-            Status.CurrentOperation = "迁移已取消";
+            result = "迁移已取消";
         }
         catch (Exception ex)
         {
             Log.Error(ex, "迁移失败");
-            Status.CurrentOperation = $"迁移失败：{ex.Message}";
+            result = $"迁移失败：{ex.Message}";
         }
-        finally
-        {
-            IsMigrationActive = false;
-        }
+
+        // 进度回调在界面线程上排队执行：等排在前面的都执行完，结束语才不会被覆盖
+        await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
+        Status.CurrentOperation = result;
+        IsMigrationActive = false;
     }
 
     [RelayCommand]

@@ -43,4 +43,27 @@ public class FileSyncTests
         Directory.Delete(homeShare, true);
         Directory.Delete(diskShare, true);
     }
+
+    [AvaloniaFact]
+    public async Task Migration_says_when_it_was_cancelled_or_why_it_failed()
+    {
+        var main = await SourcePc.NewMainAsync();
+        TestApp.UseHome(TestApp.NewFolder("home"));
+        main.SwitchMenu("sync");
+        var page = (FileSyncViewModel)main.CurrentView;
+
+        // Not connected: there is no target address to build the share paths from.
+        await page.StartMigrationCommand.ExecuteAsync(null);
+        Assert.StartsWith("迁移失败：目标地址不能为空", page.Status.CurrentOperation);
+        Assert.False(page.IsMigrationActive);
+
+        main._tcpClientService.ConnectionInfo.TargetIp = "127.0.0.1";
+        var running = page.StartMigrationCommand.ExecuteAsync(null);
+        Assert.True(page.IsMigrationActive);
+        Assert.False(page.CanStartMigration);
+        page.CancelMigrationCommand.Execute(null);
+        await running;
+        Assert.Equal("迁移已取消", page.Status.CurrentOperation);
+        Assert.True(page.CanStartMigration);
+    }
 }
