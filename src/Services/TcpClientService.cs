@@ -40,6 +40,7 @@ namespace ixvaZo.LinkSync.Services
                 throw new InvalidOperationException("未建立TCP连接"); // 未连接无法同步
             }
 
+            _syncCts?.Dispose(); // 释放上一次同步的令牌源
             _syncCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken); // 联动外部取消令牌
             _isPaused = false;
             UpdateStatus(ConnectionStatus.Syncing); // 更新为同步中
@@ -54,7 +55,7 @@ namespace ixvaZo.LinkSync.Services
                 // 逐个文件/文件夹同步（支持暂停/取消）
                 await SyncFilesAsync(selectedItems, transferredBytesWrapper, totalBytes, startTime, _syncCts.Token);
             }
-            catch (TaskCanceledException ex)
+            catch (OperationCanceledException ex)
             {
                 // 取消同步（恢复已连接状态）
                 if (ConnectionInfo.Status != ConnectionStatus.Paused)
@@ -134,7 +135,7 @@ namespace ixvaZo.LinkSync.Services
 
                     if (_tcpClient?.Connected != true) // 连接已断开
                     {
-                        await Task.Delay(retryCount * 30 * 1000);
+                        await Task.Delay(retryCount * 30 * 1000, cancellationToken);
 
                         Log.Error($"TcpClientService.SendFileAsync 连接已断开，尝试重连...：maxRetryCount={retryCount} {ConnectionInfo.TargetIp}:{ConnectionInfo.Port}");
                         await ReconnectAsync(cancellationToken);
@@ -228,8 +229,14 @@ namespace ixvaZo.LinkSync.Services
 
 
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException) // 取消原样抛给调用方
                 {
+                    if (_tcpClient?.Connected != true) // 连接已断开：下一轮等待后重连，并从头重发该文件
+                    {
+                        retryCount++;
+                        transferredBytesWrapper.Value = 0;
+                        continue;
+                    }
                     progress.CurrentOperation = $"发送失败：{remoteRelativePath}（{ex.Message}）";
                     UpdateSyncProgress(progress, transferredBytesWrapper.Value, totalBytes, startTime);
                     Log.Error("TcpClientService.SendFileAsync Exception 发送文件 " + remoteRelativePath + " 失败，Error=" + ex.Message, ex);
@@ -321,8 +328,8 @@ namespace ixvaZo.LinkSync.Services
                 }
             }
 
-            // 后续-同步完成-恢复状态
-            if (!cancellationToken.IsCancellationRequested && !_isPaused)
+            // 后续-同步完成或被取消-恢复状态（暂停、停止、断开时状态已由对应方法设置）
+            if (ConnectionInfo.Status == ConnectionStatus.Syncing)
             {
                 UpdateStatus(ConnectionStatus.Connected);
             }
@@ -443,7 +450,7 @@ namespace ixvaZo.LinkSync.Services
         {
             Log.Debug("TcpClientService.CheckServerFileExistsAsync Start. filePath=" + filePath);
 
-            if (ConnectionInfo.Status != ConnectionStatus.Connected)
+            if (ConnectionInfo.Status != ConnectionStatus.Connected && ConnectionInfo.Status != ConnectionStatus.Syncing)
             {
                 Log.Error("TcpClientService.CheckServerFileExistsAsync 网络连接异常. filePath=" + filePath);
                 return false; // 网络连接异常则默认服务端文件不存在
@@ -470,10 +477,10 @@ namespace ixvaZo.LinkSync.Services
 
                 // 接收响应
                 byte[] responseLengthBytes = new byte[4];
-                await _networkStream.ReadAsync(responseLengthBytes, 0, responseLengthBytes.Length, cancellationToken);
+                await _networkStream.ReadExactlyAsync(responseLengthBytes, 0, responseLengthBytes.Length, cancellationToken);
                 int responseJsonLength = BitConverter.ToInt32(responseLengthBytes, 0);
                 byte[] responseJsonBytes = new byte[responseJsonLength];
-                await _networkStream.ReadAsync(responseJsonBytes, 0, responseJsonBytes.Length, cancellationToken);
+                await _networkStream.ReadExactlyAsync(responseJsonBytes, 0, responseJsonBytes.Length, cancellationToken);
                 string responseJson = Encoding.UTF8.GetString(responseJsonBytes);
 
                 Log.Debug("TcpClientService.CheckServerFileExistsAsync End filePath=" + filePath + " responseJson=" + responseJson);
@@ -689,6 +696,9 @@ namespace ixvaZo.LinkSync.Services
             {
                 UpdateStatus(ConnectionStatus.Connecting); // 连接中
 
+                // 释放上一次（已出错或已断开）的连接
+                _networkStream?.Dispose();
+                _tcpClient?.Dispose();
                 _tcpClient = new TcpClient();
                 await _tcpClient.ConnectAsync(ipAddress, port, cancellationToken);
                 _networkStream = _tcpClient.GetStream();

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Avalonia.Headless.XUnit;
 using ixvaZo.LinkSync.Models;
 using ixvaZo.LinkSync.Services;
@@ -74,5 +77,61 @@ public class TcpServerTests
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(stored, "a.txt")));
         Assert.Equal(content, File.ReadAllBytes(Path.Combine(stored, "sub", "b.bin")));
         Assert.Equal(ConnectionStatus.Connected, client.ConnectionInfo.Status);
+
+        // Without overwrite, a second run asks the target first and sends nothing it already has.
+        File.WriteAllText(Path.Combine(folder, "a.txt"), "changed");
+        client.CurrentSyncConfig.OverwriteExisting = false;
+        var operations = new List<string>();
+        client.SyncProgressUpdated += p => operations.Add(p.CurrentOperation);
+        await client.StartSyncAsync([new SyncItem { Path = folder, IsDirectory = true }], CancellationToken.None);
+        Assert.True((await QueryAsync(client)).IsSuccess);
+        Assert.Equal(["跳过：" + Path.Combine(folder, "a.txt"), "跳过：" + Path.Combine(folder, "sub", "b.bin")], operations);
+        Assert.Equal("alpha", File.ReadAllText(Path.Combine(stored, "a.txt")));
+    }
+
+    [AvaloniaFact]
+    public async Task StartSyncAsync_cancelled_by_the_caller_leaves_the_connection_usable()
+    {
+        using var client = await ConnectSourceAsync(TestApp.NewFolder("source-home"));
+
+        await client.StartSyncAsync([new SyncItem { Path = TestApp.NewFolder("docs"), IsDirectory = true }], new CancellationToken(true));
+
+        Assert.Equal(ConnectionStatus.Connected, client.ConnectionInfo.Status);
+        Assert.True((await QueryAsync(client)).IsSuccess);
+    }
+
+    [AvaloniaFact]
+    public async Task SendFileAsync_reconnects_after_the_connection_drops_and_sends_the_file_again()
+    {
+        var local = Path.Combine(TestApp.NewFolder("source-home"), "a.txt");
+        File.WriteAllText(local, "content");
+        // A target that resets the first connection and keeps the next one.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var client = new TcpClientService();
+        await client.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        using (var dropped = await listener.AcceptTcpClientAsync())
+        {
+            dropped.LingerState = new LingerOption(true, 0);
+        }
+        await Task.Delay(200);
+
+        var sending = client.SendFileAsync(local, "a.txt", CancellationToken.None);
+        var accepting = listener.AcceptTcpClientAsync();
+        // The first retry waits 30 seconds before it reconnects.
+        Assert.Same(accepting, await Task.WhenAny(sending, accepting));
+        using var kept = await accepting;
+        var stream = kept.GetStream();
+        var length = new byte[4];
+        await stream.ReadExactlyAsync(length);
+        var metadata = new byte[BitConverter.ToInt32(length)];
+        await stream.ReadExactlyAsync(metadata);
+        var content = new byte[7];
+        await stream.ReadExactlyAsync(content);
+        await sending;
+        listener.Stop();
+
+        Assert.Contains("\"RelativePath\":\"a.txt\",\"FileSize\":7", Encoding.UTF8.GetString(metadata));
+        Assert.Equal("content", Encoding.UTF8.GetString(content));
     }
 }
