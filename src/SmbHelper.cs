@@ -103,6 +103,7 @@ public static class SmbHelper
             return false;
         }
 
+        string? tempPath = null;
         try
         {
             // 从linkman中的远程路径（格式：C:\Users\用户名\xxx）生成UNC路径（\\192.168.1.X\C$\Users\用户名\xxx）
@@ -136,9 +137,10 @@ public static class SmbHelper
                 FileAccess.Read
             );
 
-            // 2. 打开远程文件流（写入）
+            // 2. 打开远程文件流（写入临时文件，复制完成后才替换目标文件，中途取消或出错时原有文件保持不变）
+            tempPath = $"{uncPath}.{Guid.NewGuid():N}.tmp";
             using var destinationStream = new FileStream(
-                uncPath,
+                tempPath,
                 FileMode.Create,
                 FileAccess.Write
             );
@@ -187,6 +189,7 @@ public static class SmbHelper
 
             // 保留文件创建/修改时间（先关闭目标文件，关闭时写出的缓冲不会再改动修改时间）
             await destinationStream.DisposeAsync();
+            File.Move(tempPath, uncPath, true);
             File.SetCreationTime(uncPath, fileInfo.CreationTime);
             // These setters use local time, unlike SyncService, which uses the UTC setters.
             File.SetLastWriteTime(uncPath, fileInfo.LastWriteTime);
@@ -219,6 +222,12 @@ public static class SmbHelper
             Console.WriteLine($"❌ 未知错误复制文件：{ex.Message}");
             syncProgress.CurrentOperation = $"复制失败：未知错误 - {ex.Message}";
             return false;
+        }
+        finally
+        {
+            // 未完成的临时文件不留在目标电脑上
+            if (tempPath != null && File.Exists(tempPath))
+                File.Delete(tempPath);
         }
     }
 

@@ -221,6 +221,7 @@ public class SyncService
     /// </summary>
     private async Task<long> CopySingleFileAsync(string src, string dest, CancellationToken ct)
     {
+        string? tempPath = null;
         try
         {
             // 确保目标目录存在（关键！）
@@ -232,15 +233,17 @@ public class SyncService
             // FileShare.ReadWrite lets files that other processes hold open for writing still be
             // read.
             using var srcStream = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, bufferSize);
-            // FileMode.Create truncates an existing destination, so a changed file is fully
-            // overwritten.
-            using var destStream = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize);
+            // The copy is written to a temporary file that replaces the destination only once it is
+            // complete, so a cancelled or failed copy leaves the previous copy as it was.
+            tempPath = $"{dest}.{Guid.NewGuid():N}.tmp";
+            using var destStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize);
 
             // 81920 is the chunk size for each read/write; the 1 MB value above only sizes the
             // FileStream buffers.
             await srcStream.CopyToAsync(destStream, 81920, ct); // 使用缓冲复制
             // 先关闭目标文件：关闭时写出的缓冲会改动修改时间，所以时间要在关闭之后设置
             await destStream.DisposeAsync();
+            File.Move(tempPath, dest, true);
 
             // 设置创建时间（用户要求）
             File.SetCreationTimeUtc(dest, srcInfo.CreationTimeUtc);
@@ -256,6 +259,12 @@ public class SyncService
         {
             Log.Warning(ex, "复制失败: {Source} → {Dest}", src, dest);
             return 0;
+        }
+        finally
+        {
+            // 未完成的临时文件不留在目标计算机上
+            if (tempPath != null && File.Exists(tempPath))
+                File.Delete(tempPath);
         }
     }
 }

@@ -36,6 +36,13 @@ public class SmbHelperTests
         var copy = Path.Combine($@"\\127.0.0.1\C$\{folder}", "x", "a.txt");
         Assert.Equal("content", File.ReadAllText(copy));
         Assert.Equal(File.GetLastWriteTime(local), File.GetLastWriteTime(copy));
+
+        // A copy that is cancelled leaves the earlier copy as it was.
+        File.WriteAllText(local, "new content");
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            SmbHelper.CopyFileToSmbAsync(local, "127.0.0.1", $"C:/{folder}/x/a.txt", new SyncProgress(), new CancellationToken(true)));
+        Assert.Equal("content", File.ReadAllText(copy));
+        Assert.Single(Directory.GetFiles(Path.GetDirectoryName(copy)!));
         Directory.Delete($@"\\127.0.0.1\C$\{folder}", true);
     }
 
