@@ -80,10 +80,9 @@ public class FileListScanner
 
         // 仅枚举本地文件（快）
         var localRoot = localPath;
-        // EnumerateFiles with AllDirectories throws on the first unreadable subfolder. That
-        // exception escapes this method, and ScanAsync then logs and drops the whole source
-        // folder.
-        foreach (var full in Directory.EnumerateFiles(localRoot, "*", SearchOption.AllDirectories))
+        // Subfolders this process cannot read are skipped, so the rest of the source folder is
+        // still scanned. Hidden and system files are listed as before.
+        foreach (var full in Directory.EnumerateFiles(localRoot, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
         {
             FileInfo fi;
             // A path that FileInfo rejects is skipped here, so it never reaches the metadata pass.
@@ -92,7 +91,7 @@ public class FileListScanner
             // Relative keys always use '/' separators, so the same file gets the same key
             // whichever separator the OS uses.
             var r = Path.GetRelativePath(localRoot, full).Replace('\\', '/');
-            rel.Add((r, full, fi.Length, fi.LastWriteTime)); // 保存本地大小和时间
+            rel.Add((r, full, fi.Exists ? fi.Length : 0, fi.LastWriteTime)); // 保存本地大小和时间
         }
 
         // 尝试并发补齐（对远程/慢盘提速；本地盘基本直通）

@@ -64,6 +64,8 @@ public class FileListScannerTests
         File.WriteAllText(Path.Combine(first, "sub", "2.txt"), "12345");
         var second = TestApp.NewFolder("second");
         File.WriteAllText(Path.Combine(second, "3.txt"), "1234567");
+        // A subfolder that this process may not read, even as root in a container.
+        File.CreateSymbolicLink(Path.Combine(second, "unreadable"), "/proc/1/map_files");
         GlobalSettingsController.GetUpdateStatus().SourceDirs =
             [new() { LocalPath = first }, new() { LocalPath = Path.Combine(first, "missing") }, new() { LocalPath = second }];
 
