@@ -103,7 +103,7 @@ namespace ixvaZo.LinkSync.ViewModels
             var cancellationToken = _cancellationTokenSource.Token;
 
             // Values are reset so nothing from a previous connection is shown while this run is
-            // pending. If the remote query fails, the space checks then compare against zero.
+            // pending. If the remote query fails, the run stops with the error in the status.
             ServerHomeDirectory = "-";
             HomeDirectorySize = 0;
             ServerHomeDeviceFreeSize = 0;
@@ -112,6 +112,8 @@ namespace ixvaZo.LinkSync.ViewModels
             {
                 // 获取服务器端的用户家目录和剩余磁盘空间
                 await GetRemoteServerInfoAsync(cancellationToken);
+                // 没有取到目标计算机的家目录时，出错信息已写在状态里，不再按“不是本人”处理
+                if (ServerHomeDirectory == "-") return;
 
                 // 如果两端的用户家目录不同，说明目标计算机当前登录的用户不是本人，不允许继续同步。
                 bool isSameHomePath = string.Equals(this._homeDirectoryPath, this._serverHomeDirectory, StringComparison.OrdinalIgnoreCase);

@@ -45,6 +45,22 @@ public class SyncSettingsTests
     }
 
     [AvaloniaFact]
+    public async Task Without_a_connection_the_page_says_so_and_gives_no_wrong_user_warning()
+    {
+        var main = await SourcePc.NewMainAsync();
+        var window = SourcePc.ShowWindow(main);
+        TestApp.UseHome(TargetPc.Home);
+
+        main.SwitchMenu("settings");
+
+        var page = Assert.IsType<SyncSettingsViewModel>(main.CurrentView);
+        await TestApp.WaitUntil(() => page.LoadDirectoryItemsStatus.EndsWith("出错了: 与目标计算机的连接已断开，请返回后，重新连接。"));
+        Assert.Empty(window.OwnedWindows);
+        Assert.False(page.GoNextStepCommand.CanExecute(null));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Same_user_sees_the_rows_and_hands_the_ticked_disks_to_the_sync_page()
     {
         var (main, page) = await OpenSettingsAsync(TargetPc.Home);
