@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using ButtonResult = MsBox.Avalonia.Enums.ButtonResult;
@@ -35,8 +36,9 @@ public partial class IpInputDialogViewModel : ViewModelBase {
             return;
         }
 
-        // IPAddress.TryParse also accepts IPv6 and shortened numeric forms, so a hostname is
-        // rejected here even though the UNC path could take one.
+        // Only IPv4 addresses are accepted: the target's server listens on IPv4 and a raw IPv6
+        // address is not valid in a UNC path. IPAddress.TryParse also accepts shortened numeric
+        // forms, and a hostname is rejected here even though the UNC path could take one.
         if (!IsValidIpAddress(IpAddress)) {
             HasError = true;
             ErrorMessage = "请输入有效的IP地址";
@@ -57,13 +59,13 @@ public partial class IpInputDialogViewModel : ViewModelBase {
     var errStrBuilder = new StringBuilder();
     var connect_success = false;
 
-    // Directory.EnumerateFileSystemEntries is lazy, so Take(1) on a background thread is what
-    // actually reaches the share. Any access failure surfaces there and lands in the catch blocks
-    // below.
+    // Directory.EnumerateFileSystemEntries already opens the share when it is called, so it runs
+    // on a background thread and a slow or offline target does not freeze the window. Any access
+    // failure lands in the catch blocks below.
     try
     {
         // 尝试枚举根目录内容
-        var entries =  Directory.EnumerateFileSystemEntries(uncPath);
+        var entries = await Task.Run(() => Directory.EnumerateFileSystemEntries(uncPath));
 
         // 尝试读取至少一项（触发实际网络请求）
         var first = await Task.Run(() => entries.Take(1).FirstOrDefault());
@@ -120,7 +122,7 @@ public partial class IpInputDialogViewModel : ViewModelBase {
     }
 
     private bool IsValidIpAddress(string ipAddress) {
-        return IPAddress.TryParse(ipAddress, out _);
+        return IPAddress.TryParse(ipAddress, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork;
     }
 
 }

@@ -51,8 +51,8 @@ public partial class NetworkInfoViewModel : ViewModelBase {
                 int canUseCount = 0;
                 foreach (var network in deviceNetworkInfos) {
                     RefreshNetworkStatus = network.InterfaceName ?? "";
-                    // Only adapters with an IPv4 address are shown and counted. IPv6-only adapters
-                    // are skipped.
+                    // Only adapters with an IPv4 address are shown and counted as usable. IPv6-only
+                    // adapters are skipped; the total counts every adapter.
                     if (!string.IsNullOrEmpty(network.IPv4Address)) {
                         NetworkInfos.Add(network);
                         canUseCount++;
@@ -61,7 +61,7 @@ public partial class NetworkInfoViewModel : ViewModelBase {
                     // text while the loop runs.
                     await Task.Delay(10);
                 }
-                RefreshNetworkStatus = $"发现 {NetworkInfos.Count} 个网络配置，其中可用网络 {canUseCount} 个";
+                RefreshNetworkStatus = $"发现 {deviceNetworkInfos.Count} 个网络配置，其中可用网络 {canUseCount} 个";
                 // The server is started only when at least one usable adapter exists. Each refresh
                 // that finds one calls StartServerAsync again.
                 if (canUseCount > 0) {

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -32,7 +33,7 @@ public class NetworkPagesTests
 
         Assert.Contains(page.NetworkInfos, n => n.IPv4Address == "127.0.0.1" && n.InterfaceName != "");
         Assert.All(page.NetworkInfos, n => Assert.NotEqual("", n.IPv4Address));
-        Assert.Equal($"发现 {page.NetworkInfos.Count} 个网络配置，其中可用网络 {page.NetworkInfos.Count} 个", page.RefreshNetworkStatus);
+        Assert.Equal($"发现 {NetworkInterface.GetAllNetworkInterfaces().Length} 个网络配置，其中可用网络 {page.NetworkInfos.Count} 个", page.RefreshNetworkStatus);
         using (var probe = new TcpClient())
         {
             await probe.ConnectAsync(IPAddress.Loopback, 8888);
