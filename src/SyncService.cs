@@ -37,7 +37,7 @@ public class SyncService
     /// <param name="progress">进度报告</param>
     /// <param name="cancellationToken">取消令牌</param>
     public async Task SyncAsync(
-        IReadOnlyList<SyncTaskItem> syncItems, // ✅ 使用统一的配对记录
+        IReadOnlyList<SyncTaskItem> syncItems,
         IProgress<SyncProgress> progress,
         CancellationToken cancellationToken = default)
     {

@@ -1,4 +1,3 @@
-// FileListScanner.cs - Version20251109-UNIFIED-SCAN
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,7 +30,7 @@ public class FileListScanner
             try
             {
                 Log.Information("[FLS] 正在扫描文件夹: {Folder}", folder.LocalPath);
-                var scanResult = await ScanLocalFolderAsync(folder.LocalPath); // 统一扫描逻辑
+                var scanResult = await ScanLocalFolderAsync(folder.LocalPath);
                 var fileCount = scanResult.Files.Count;
                 var totalSize = scanResult.Files.Sum(f => f.FileSize);
                 Log.Information("[FLS] {Folder} 发现 {Count} 文件, {Size} 字节", folder.LocalPath, fileCount, totalSize);
@@ -124,7 +123,7 @@ public class FileListScanner
                     catch { break; } // 任何异常直接退出，后面兜底
                 }
 
-                // ★ 兜底：取不到/异常时，用枚举到的两个值，避免 0
+                // 兜底：取不到/异常时，用枚举到的两个值，避免 0
                 return new FileMetaData
                 {
                     FileName     = Path.GetFileName(t.Full),

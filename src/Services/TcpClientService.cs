@@ -6,7 +6,7 @@ using ixvaZo.LinkSync.Models;
 
 namespace ixvaZo.LinkSync.Services
 {
-    public class TcpClientService : IDisposable // 新增IDisposable，规范资源释放
+    public class TcpClientService : IDisposable // 实现IDisposable，规范资源释放
     {
 
         private TcpClient? _tcpClient; // TcpClient实例
@@ -21,17 +21,17 @@ namespace ixvaZo.LinkSync.Services
 
 
 
-        #region 原有属性（同步配置、连接信息）保持不变
+        #region 属性（同步配置、连接信息）
         public SyncConfig CurrentSyncConfig { get; set; } = new SyncConfig(); // 当前同步配置（限速）
         public TcpConnectionInfo ConnectionInfo { get; } = new TcpConnectionInfo(); // 连接状态信息
         #endregion
 
-        #region 原有状态事件保持不变
+        #region 状态事件
         public event Action<ConnectionStatus>? StatusChanged; // 连接状态变更
         public event Action<SyncProgress>? SyncProgressUpdated; // 同步进度更新
         #endregion
 
-        #region 核心方法1：开始同步（新增取消令牌+状态检查）
+        #region 开始同步（取消令牌+状态检查）
         public async Task StartSyncAsync(List<SyncItem> selectedItems, CancellationToken cancellationToken)
         {
             if (ConnectionInfo.Status != ConnectionStatus.Connected)
@@ -74,18 +74,18 @@ namespace ixvaZo.LinkSync.Services
         }
         #endregion
 
-        #region 核心方法1.2：开始同步（新增配置传入参数）
+        #region 开始同步（传入同步配置）
         /// <summary>单文件/目录同步（传入SyncConfig参数简化逻辑） </summary>
         public async Task StartSyncAsync(List<SyncItem> selectedItems, SyncConfig syncConfig, CancellationToken cancellationToken)
         {
             Log.Information("TcpClientService.StartSyncAsync3 批量传输按指定配置传输");
             CurrentSyncConfig = syncConfig ?? new SyncConfig();
-            await StartSyncAsync(selectedItems, cancellationToken); // 复用核心同步逻辑
+            await StartSyncAsync(selectedItems, cancellationToken); // 复用同步逻辑
         }
         #endregion
 
-        #region 核心方法1.1：发送单个文件给服务端（被存储服务StorageService调用）
-        /// <summary>发送单个文件给服务端（被存储服务StorageService调用）
+        #region 发送单个文件给服务端
+        /// <summary>发送单个文件给服务端
         /// 
         /// 【发送文件】
         ///  - 客户端先发送一个【文件元信息】包（4字节长度 + JSON：是否覆盖、相对路径、文件大小）
@@ -118,7 +118,7 @@ namespace ixvaZo.LinkSync.Services
             long totalBytes = fileInfo.Length; // 文件总大小
             DateTime startTime = DateTime.Now;
 
-            // 3. 初始化进度信息（使用SyncProgress类，兼容原有逻辑）
+            // 3. 初始化进度信息（使用SyncProgress类）
             var progress = new SyncProgress
             {
                 CurrentFile = remoteRelativePath, // 显示远程相对路径
@@ -287,7 +287,7 @@ namespace ixvaZo.LinkSync.Services
         }
         #endregion
 
-        #region 原有状态更新方法保持不变
+        #region 状态更新方法
         public Task UpdateStatusAsync(ConnectionStatus status)
         {
             Log.Information($"TcpClientService.UpdateStatusAsync status={status}");
@@ -296,7 +296,7 @@ namespace ixvaZo.LinkSync.Services
         }
         #endregion
 
-        #region 同步逻辑重构：逐个文件/文件夹处理（支持暂停/取消）
+        #region 同步逻辑：逐个文件/文件夹处理（支持暂停/取消）
         private async Task SyncFilesAsync(List<SyncItem> selectedItems, LongWrapper transferredBytesWrapper,
             long totalBytes, DateTime startTime, CancellationToken cancellationToken)
         {
@@ -541,14 +541,14 @@ namespace ixvaZo.LinkSync.Services
             progress.TotalBytes = totalBytes;
             progress.ProgressPercentage = totalBytes > 0 ? (int)((transferredBytes / (double)totalBytes) * 100) : 0;
 
-            // 2. 补充扫描文件元信息（兼容原有扫描阶段统计字段）
+            // 2. 扫描文件元信息（扫描阶段统计字段）
             if (progress.ScannedFileCount == 0 && !string.IsNullOrEmpty(progress.CurrentFile))
             {
                 progress.ScannedFileCount = 1;
                 progress.ScannedTotalSize = totalBytes; // 假设扫描大小等于传输总大小
             }
 
-            // 3. 补充完成阶段统计字段
+            // 3. 完成阶段统计字段
             if (progress.SentFileCount == 0 && transferredBytes == totalBytes)
             {
                 progress.SentFileCount = 1;
@@ -576,7 +576,7 @@ namespace ixvaZo.LinkSync.Services
         }
         #endregion
 
-        #region 原有辅助方法保持不变
+        #region 辅助方法
         private long GetDirectorySize(string dirPath)
         {
             if (!Directory.Exists(dirPath)) return 0;
@@ -595,7 +595,7 @@ namespace ixvaZo.LinkSync.Services
         }
 
         /// <summary>
-        /// 查询服务器信息（核心新增方法）
+        /// 查询服务器信息
         /// </summary>
         /// <param name="queryType">查询类型</param>
         /// <param name="cancellationToken">取消令牌</param>
@@ -610,7 +610,7 @@ namespace ixvaZo.LinkSync.Services
             }
 
 
-            // 新增：10秒超时令牌源
+            // 10秒超时令牌源
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeoutCts.CancelAfter(TimeSpan.FromSeconds(10)); // 10秒后自动取消
             var timeoutToken = timeoutCts.Token;
@@ -680,7 +680,7 @@ namespace ixvaZo.LinkSync.Services
         }
         #endregion
 
-        #region 补充连接方法（原有代码缺失，保留原有逻辑并优化）
+        #region 连接方法
         /// <summary>连接到服务端</summary>
         public async Task ConnectAsync(string ipAddress, int port, CancellationToken cancellationToken = default)
         {
@@ -717,7 +717,7 @@ namespace ixvaZo.LinkSync.Services
             }
         }
         /// <summary>
-        /// 重连方法（新增：Socket重连逻辑）
+        /// 重连方法（Socket重连逻辑）
         /// </summary>
         private async Task ReconnectAsync(CancellationToken cancellationToken)
         {
@@ -750,7 +750,7 @@ namespace ixvaZo.LinkSync.Services
             }
         }
 
-        /// <summary>断开连接（原有逻辑保留）</summary>
+        /// <summary>断开连接</summary>
         public async Task DisconnectAsync()
         {
             Log.Information("TcpClientService.DisconnectAsync 断开TcpClient事件DisconnectAsync");
@@ -766,7 +766,7 @@ namespace ixvaZo.LinkSync.Services
         }
         #endregion
 
-        #region 补充暂停、恢复、停止方法
+        #region 暂停、恢复、停止方法
         public Task PauseSyncAsync()
         {
             Log.Information("TcpClientService.PauseSyncAsync 暂停TcpClient事件PauseSyncAsync");
@@ -793,7 +793,7 @@ namespace ixvaZo.LinkSync.Services
         }
         #endregion
 
-        #region 补充状态更新辅助方法（避免重复代码）
+        #region 状态更新辅助方法（避免重复代码）
         private void UpdateStatus(ConnectionStatus status)
         {
             ConnectionInfo.Status = status;
@@ -812,7 +812,7 @@ namespace ixvaZo.LinkSync.Services
         }
         #endregion
 
-        #region 补充IDisposable实现（规范资源释放）
+        #region IDisposable实现（规范资源释放）
         public void Dispose()
         {
             Log.Information("TcpClientService.Dispose()方法");
@@ -844,7 +844,7 @@ namespace ixvaZo.LinkSync.Services
         }
         #endregion
 
-        #region 补充JSON配置
+        #region JSON配置
         private readonly JsonSerializerSettings _jsonSettings = new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.None,

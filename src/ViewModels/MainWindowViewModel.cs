@@ -51,7 +51,7 @@ public partial class MainWindowViewModel : ViewModelBase {
     private void OnStatusChanged(ConnectionStatus status) {
         ConnectionInfo = _tcpClientService.ConnectionInfo;
 
-        // ✅ 自动导航到同步页面
+        // 自动导航到同步页面
         if (ConnectionStatus.Connected == status || ConnectionStatus.Authenticated == status) {
             if (SelectedMenu != "sync") {
                 // SwitchMenu replaces a bound property, so it is posted to the UI thread. The menu
