@@ -18,7 +18,7 @@ public class FileListScanner
     /// </summary>
     public async Task<FileCatalog> ScanAsync()
     {
-        var settings = GlobalSettingsController.GetUpdateStatus();
+        var settings = GlobalSettingsController.GetSettings();
         var folderCatalogs = new List<FolderCatalog>();
         var allFolders = new List<FolderInfo>();
         var allFiles = new List<FileMetaData>();
@@ -151,14 +151,14 @@ public class FileListScanner
             foreach (var sub in Directory.EnumerateDirectories(localPath, "*", SearchOption.AllDirectories))
             {
                 var relDir = Path.GetRelativePath(localPath, sub).Replace('\\','/');
-                var files2= Directory.GetFiles(sub);
+                var subFiles= Directory.GetFiles(sub);
                 folders.Add(new FolderInfo
                 {
                     FolderName = Path.GetFileName(sub),
                     FolderPath = relDir,
                     FoldersCount = Directory.GetDirectories(sub).Length,
-                    FilesCount   = files2.Length,
-                    TotalSize    = files2.Sum(f => new FileInfo(f).Length),
+                    FilesCount   = subFiles.Length,
+                    TotalSize    = subFiles.Sum(f => new FileInfo(f).Length),
                     CreatedTime  = Directory.GetCreationTime(sub),
                     LastModified = Directory.GetLastWriteTime(sub)
                 });

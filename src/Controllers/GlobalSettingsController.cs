@@ -9,5 +9,5 @@ public static class GlobalSettingsController
     /// <summary>
     /// 返回程序唯一的全局设置对象
     /// </summary>
-    public static GlobalSettings GetUpdateStatus() => _settings;
+    public static GlobalSettings GetSettings() => _settings;
 }

@@ -9,5 +9,5 @@ public class SyncFileInfo
     /// <summary>
     /// Counts resend attempts for a file that was not yet sent.
     /// </summary>
-    public int ReTrayCount { get; set; } = 0;
+    public int RetryCount { get; set; } = 0;
 }

@@ -66,7 +66,7 @@ public class FileListScannerTests
         File.WriteAllText(Path.Combine(second, "3.txt"), "1234567");
         // A subfolder that this process may not read, even as root in a container.
         File.CreateSymbolicLink(Path.Combine(second, "unreadable"), "/proc/1/map_files");
-        GlobalSettingsController.GetUpdateStatus().SourceDirs =
+        GlobalSettingsController.GetSettings().SourceDirs =
             [new() { LocalPath = first }, new() { LocalPath = Path.Combine(first, "missing") }, new() { LocalPath = second }];
 
         var catalog = await new ixvaZo.LinkSync.Controllers.FileListScanner().ScanAsync();
