@@ -14,7 +14,7 @@ namespace ixvaZo.LinkSync.Services
     /// </summary>
     public class TcpServerService
     {
-        private const int Port = 8888;
+        public const int Port = 8888;
         private TcpListener? _listener;
         private string _homeDirectory = string.Empty; // 本机用户家目录，也是保存文件的根目录
 

@@ -68,7 +68,7 @@ public partial class IpInputDialogViewModel : ViewModelBase {
         var entries = await Task.Run(() => Directory.EnumerateFileSystemEntries(uncPath));
 
         // 尝试读取至少一项（触发实际网络请求）
-        var first = await Task.Run(() => entries.Take(1).FirstOrDefault());
+        await Task.Run(() => entries.Take(1).FirstOrDefault());
         connect_success = true;
     }
     catch (UnauthorizedAccessException)
@@ -110,7 +110,7 @@ public partial class IpInputDialogViewModel : ViewModelBase {
                             .GetMessageBoxStandard(
                              "连接失败", errStrBuilder.ToString(),
                             MsBox.Avalonia.Enums.ButtonEnum.Ok, Icon.None);
-                var result = await box.ShowAsync();
+                await box.ShowAsync();
                 HasError = true;
             }
     }

@@ -41,11 +41,7 @@ public partial class NetworkInfoViewModel : ViewModelBase {
         try {
             IsRefreshing = true;
             RefreshNetworkStatus = "开始检索计算机配置信息";
-            var deviceNetworkInfos = await Task.Run(() => {
-                var readerInfo = new NetworkInfoReader();
-                var list = readerInfo.GetAllNetworkInterfaces();
-                return list;
-            });
+            var deviceNetworkInfos = await Task.Run(() => new NetworkInfoReader().GetAllNetworkInterfaces());
 
             if (deviceNetworkInfos != null) {
                 int canUseCount = 0;
@@ -69,8 +65,7 @@ public partial class NetworkInfoViewModel : ViewModelBase {
                    // The task is discarded because StartServerAsync handles its own exceptions.
                    _= _mainViewModel.StartServerAsync();
 
-                    // Port 8888 here must match the port passed to ConnectAsync below.
-                    Status = $"网络服务已经成功启动。请选择上面的网络 IP 地址，连到 {8888} 端口。";
+                    Status = $"网络服务已经成功启动。请选择上面的网络 IP 地址，连到 {TcpServerService.Port} 端口。";
                 }
                 else {
                     Status = $"没有可以使用的网络，请检查网线或WIFI是否正常连接。";
@@ -113,7 +108,7 @@ public partial class NetworkInfoViewModel : ViewModelBase {
             try {
                 Status = "正在连接到" + viewModel.IpAddress;
                 
-                await _mainViewModel._tcpClientService.ConnectAsync(viewModel.IpAddress, 8888);
+                await _mainViewModel._tcpClientService.ConnectAsync(viewModel.IpAddress, TcpServerService.Port);
                 // Navigation happens only after ConnectAsync completes without throwing.
                 _mainViewModel.SwitchMenu("settings");
             }
